@@ -114,10 +114,10 @@ namespace FendaVia.Influx.MachineLearning
                             continue;
                         }
 
-                        // The separator is the invariant culture's list separator, ";". A line
-                        // with a ";" inside the tag splits into more than two parts and is
+                        // The separator is ";", as in the expected "EntityId;TagValue" format. A
+                        // line with a ";" inside the tag splits into more than two parts and is
                         // rejected. For example "id;a;b" gives three parts.
-                        string[] content = line.Split(CultureInfo.InvariantCulture.TextInfo.ListSeparator);
+                        string[] content = line.Split(';');
 
                         if (content.Length != 2)
                         {

@@ -83,5 +83,15 @@ namespace FendaVia.Influx.MachineLearning.Events
         [ConfigurationPersistable]
         [LocalizableDisplayName(typeof(MachineLearningResources), nameof(MachineLearningResources.EventType))]
         EntityReference<EventType> EventTypeReference { get; set; }
+
+        /// <summary>
+        /// The persisted event quantification method.
+        /// </summary>
+        public EventConfigurationQuantificationMethod GetEventQuantificationMethod() => EventQuantificationMethod;
+
+        /// <summary>
+        /// The persisted occurrence quantification method.
+        /// </summary>
+        public EventConfigurationQuantificationMethod GetOccurrenceQuantificationMethod() => OccurenceQuantificationMethod;
     }
 }
