@@ -11,10 +11,13 @@ namespace FendaVia.Em2s.Metadata;
 /// </summary>
 public interface IModelMetadata
 {
+    /// <summary>
+    /// The metadata of a type of the model; null when unknown.
+    /// </summary>
     TypeMetadataBase? GetTypeMetadata(Type type);
 
     /// <summary>
-    /// The type of that name among the host's entity types and the registered types; null when unknown.
+    /// The metadata of the model type of that name; null when unknown.
     /// </summary>
     TypeMetadataBase? GetTypeMetadata(string name);
 }
@@ -64,14 +67,18 @@ public class PropertyMetadata(PropertyInfo property)
 }
 
 /// <summary>
-/// Metadata over the host's entity types and the types registered with the configurator.
+/// Metadata over the entity types, the data contract types and the types registered with the
+/// configurator; null for any other type.
 /// </summary>
 public sealed class ModelMetadata(Configurator configurator) : IModelMetadata
 {
-    public TypeMetadataBase? GetTypeMetadata(Type type) => new(type);
+    public TypeMetadataBase? GetTypeMetadata(Type type) =>
+        type.IsSubclassOf(typeof(EntityBase)) || type.IsDefined(typeof(DataContractAttribute)) || configurator.ObjectTypes.Contains(type)
+            ? new TypeMetadataBase(type)
+            : null;
 
     public TypeMetadataBase? GetTypeMetadata(string name) =>
-        typeof(EntityBase).Assembly.GetTypes().Where(type => type.IsSubclassOf(typeof(EntityBase)))
-                          .Concat(configurator.ObjectTypes)
-                          .FirstOrDefault(type => type.Name == name) is { } type ? new TypeMetadataBase(type) : null;
+        typeof(EntityBase).Assembly.GetTypes().Concat(configurator.ObjectTypes).FirstOrDefault(type => type.Name == name) is { } type
+            ? GetTypeMetadata(type)
+            : null;
 }
