@@ -236,17 +236,11 @@ public static class ServiceProvider
 public static class EntityCloner
 {
     /// <summary>
-    /// Copies the entity's own values and keeps its references to other entities; a clone already
-    /// made for the entity, in <paramref name="clones"/>, is reused.
+    /// Copies the entity's own values and keeps its references to other entities. The stand-in clones
+    /// one entity at a time, so it takes no map of clones already made.
     /// </summary>
-    public static T DeepCloneByPreservingReferences<T>(T entity, IDictionary<object, object>? clones) where T : EntityBase
-    {
-        if (clones != null && clones.TryGetValue(entity, out var existing))
-            return (T)existing;
-        var clone = (T)entity.CloneValues();
-        clones?.Add(entity, clone);
-        return clone;
-    }
+    public static T DeepCloneByPreservingReferences<T>(T entity, IDictionary<object, object>? clones) where T : EntityBase =>
+        (T)entity.CloneValues();
 }
 
 /// <summary>

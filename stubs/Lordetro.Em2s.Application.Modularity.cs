@@ -150,8 +150,9 @@ public sealed class InfluxHost : IServiceProvider, IConfigurationRepositoriesFac
     public void Start()
     {
         var store = new ExecutionEntityStore(entities);
+        var context = new ExecutionApplicationModuleContext(this, store);
         foreach (var module in modules)
-            module.Starting(new ExecutionApplicationModuleContext(this, store));
+            module.Starting(context);
         Events.Initialize(store);
     }
 
