@@ -26,8 +26,9 @@ public class DescriptionFilter : EntityFilter, IContextualValidatableObject
     /// <inheritdoc />
     public override bool Filter(IEntityBase entity)
     {
-        // Matching is a case-insensitive substring test, so "pump" matches "Feed Pump 2".
-        return entity.Description.Contains(Description, StringComparison.InvariantCultureIgnoreCase);
+        // Matching is a case-insensitive substring test, so "pump" matches "Feed Pump 2"; an asset
+        // with no description is rejected.
+        return entity.Description?.Contains(Description, StringComparison.InvariantCultureIgnoreCase) == true;
     }
 
     #endregion

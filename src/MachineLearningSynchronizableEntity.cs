@@ -81,8 +81,8 @@ namespace FendaVia.Influx.MachineLearning
                 // The check is case-sensitive, and it also matches when the tag is only part of a
                 // longer word. This keeps a repeated import from appending the same tag twice. A
                 // file listing the same pair twice can still append the tag twice, because each
-                // pass checks a fresh clone.
-                if (modification.Description.Contains(identifierWithTag.Tag) == false)
+                // pass checks a fresh clone. An entity with no description is always tagged.
+                if (modification.Description?.Contains(identifierWithTag.Tag) != true)
                 {
                     modification.AppendToDescription(identifierWithTag.Tag);
 

@@ -253,10 +253,11 @@ public class TimeSeriesEntry : AlgorithmEntry, IContextualValidatableObject
         // The tag text is both the attachment key and its display label.
         AttachedEntityTag tag = AttachedEntityTag.Create(Tag, LocalizableString.FromString(Tag));
         // An existing attached series with this tag is reused; otherwise one is created through
-        // the context.
-        if(!entity.TryGetAttachedScalarTimeSeries(autoConfigurationVersionContext.Entities, tag, out ScalarTimeSeries timeSeries))
+        // the context, and an entity the context can't attach one to is skipped.
+        if(!entity.TryGetAttachedScalarTimeSeries(autoConfigurationVersionContext.Entities, tag, out ScalarTimeSeries timeSeries)
+           && !autoConfigurationVersionContext.TryAttachScalarTimeSeries(entity, tag, out timeSeries))
         {
-            autoConfigurationVersionContext.TryAttachScalarTimeSeries(entity, tag, out timeSeries);
+            return;
         }
 
         // Only values not already configured on the asset's series are filled, so per-asset

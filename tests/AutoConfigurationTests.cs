@@ -1,3 +1,5 @@
+using FendaVia.Em2s;
+using FendaVia.Em2s.Configuration;
 using FendaVia.Em2s.TimeSeries;
 using FendaVia.Influx.Entities;
 using FendaVia.Influx.TimeSeries;
@@ -35,6 +37,36 @@ public class AutoConfigurationTests
         Assert.Same(series, meter.AttachedScalarTimeSeries["Score"]);
         Assert.Single(host.Entities.OfType<ScalarTimeSeries>());
         Assert.Same(series, Assert.Single(meter.GetAttachedProperty<ExtraDisplayOptions>()!.Series).TimeSeries);
+    }
+
+    [Fact]
+    public void TimeSeriesEntry_SkipsAnEntityTheVersionCannotAttachASeriesTo()
+    {
+        var meter = TestHost.Meter("Meter", description: "ml");
+
+        new TimeSeriesEntry { Tag = "Score" }.EnrichEntities([meter], new RefusingContext(host));
+
+        Assert.Empty(meter.AttachedScalarTimeSeries);
+    }
+
+    /// <summary>
+    /// A version context that can attach no series.
+    /// </summary>
+    sealed class RefusingContext(IServiceProvider services) : IAutoConfigurationVersionContext
+    {
+        public System.Collections.ObjectModel.ReadOnlyCollection<EntityBase> Entities { get; } = new([]);
+
+        public object? GetService(Type serviceType) => services.GetService(serviceType);
+
+        public void AddEntity(EntityBase entity) { }
+
+        public void UpdateEntity(EntityBase? entity) { }
+
+        public bool TryAttachScalarTimeSeries(EntityBase entity, AttachedEntityTag tag, out ScalarTimeSeries series)
+        {
+            series = null!;
+            return false;
+        }
     }
 
     [Fact]

@@ -25,6 +25,7 @@ public class ImportTests
     [Fact]
     public async Task Import_TagsEachListedEntityOnceInANewVersion()
     {
+        second.Description = null!;
         var result = await Import($"{first.Id};ml", "", $"{second.Id};north");
 
         Assert.Empty(result.LogEntries);

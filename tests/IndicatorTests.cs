@@ -22,7 +22,7 @@ public class IndicatorTests
 
     /// <summary>
     /// Starts with the definitions, each identified by its type name, over a rain area holding a
-    /// north and a south meter.
+    /// north meter and a south meter with no description.
     /// </summary>
     void Start(params IndicatorDefinition[] definitions)
     {
@@ -37,7 +37,7 @@ public class IndicatorTests
         }
         var northMeter = Meter("North meter", description: "north");
         northMeter.Level.Instance = north;
-        var southMeter = Meter("South meter", description: "south");
+        var southMeter = Meter("South meter", description: null!);
         southMeter.Level.Instance = south;
         northMeter.Parent = southMeter.Parent = area;
         host.Configure(area, northMeter, southMeter, indicators);
