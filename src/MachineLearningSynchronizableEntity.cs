@@ -1,7 +1,6 @@
 using FendaVia.Em2s;
 using FendaVia.Em2s.Configuration;
 using Lordetro.Em2s.Configuration.Services;
-using System.Globalization;
 using System.Runtime.Serialization;
 
 namespace FendaVia.Influx.MachineLearning
