@@ -92,14 +92,14 @@ public sealed class AdvancedScalarTimeSeriesEntry : AlgorithmEntry
 
         // The series and both thresholds are dependencies so their samples are available to
         // DetectTimeSeriesEvent; a missing threshold is dropped by SelectNonNull.
-        List<ScalarTimeSeries?> tsDependecies =
+        List<ScalarTimeSeries?> timeSeriesDependencies =
         [
             scalarTimeSeries,
             scalarTimeSeries.WarningLowerThresholdTimeSeries,
             scalarTimeSeries.WarningUpperThresholdTimeSeries
         ];
         var eventInstance = dependencies.RegisterEventInstantMethod(entity, eventDefinition,
-            (e, context) => DetectTimeSeriesEvent(context, scalarTimeSeries), tsDependecies.SelectNonNull().ToArray());
+            (e, context) => DetectTimeSeriesEvent(context, scalarTimeSeries), timeSeriesDependencies.SelectNonNull().ToArray());
 
         EntityBase attachedEntity = scalarTimeSeries;
 

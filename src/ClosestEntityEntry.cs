@@ -214,7 +214,7 @@ public class ClosestEntityEntry : AlgorithmEntry, IContextualValidatableObject
             // Create new time series for the closest item
 
             // 1. Set tag name
-            var orginalTag = timeSeriesEntry.Tag;
+            var originalTag = timeSeriesEntry.Tag;
             // The shared entry's tag is swapped for the indexed tag, because EnrichEntities
             // creates the series under the entry's current tag. If EnrichEntities throws, the tag
             // stays swapped.
@@ -232,7 +232,7 @@ public class ClosestEntityEntry : AlgorithmEntry, IContextualValidatableObject
             }
 
             // 4. restore tag.
-            timeSeriesEntry.Tag = orginalTag;
+            timeSeriesEntry.Tag = originalTag;
         }
     }
 

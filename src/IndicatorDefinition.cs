@@ -107,7 +107,7 @@ public abstract class IndicatorDefinition
 	public ComputationBase SamplesComputer { get; set; }
 
 	/// <summary>
-	/// Tme computer that is used to compute a scalar time series final value
+	/// The computer that is used to compute a scalar time series final value
 	/// </summary>
 	[DataMember]
 	[LocalizableDisplayName(typeof(MachineLearningResources), nameof(MachineLearningResources.SeriesComputer))]

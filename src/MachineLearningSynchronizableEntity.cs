@@ -13,9 +13,9 @@ namespace FendaVia.Influx.MachineLearning
     [LocalizableDisplayName(typeof(MachineLearningResources), "MachineLearningAssetConnectorProvider")]
     public class MachineLearningSynchronizableEntity : EntityBase, IAssetSynchronizationEntity
     {
-        readonly bool requiresImput = true;
+        readonly bool requiresInput = true;
 
-        public bool RequiresInput => requiresImput;
+        public bool RequiresInput => requiresInput;
 
         public async Task<AssetProviderSynchronizationResult> SynchronizeAsync(AssetConnectorContext context)
         {

@@ -106,16 +106,16 @@ public class ScriptingAutoConfigurator : IConfigurationVersionAutoConfigurator
                 {
                     // The embedded instance type shares the same cache as top-level entity types.
                     if (!propertiesPerType.TryGetValue(embeddedFlowAndVolumesEntityReference.Instance.GetType(),
-                                                       out PropertyMetadata[]? emdeddedFlowAndVolumesProperties))
+                                                       out PropertyMetadata[]? embeddedFlowAndVolumesProperties))
                     {
-                        emdeddedFlowAndVolumesProperties =
+                        embeddedFlowAndVolumesProperties =
                             GetScalarTimeSeriesProperties(
                                 embeddedFlowAndVolumesEntityReference.Instance.GetType(), modelMetadata);
                         propertiesPerType.Add(embeddedFlowAndVolumesEntityReference.Instance.GetType(),
-                                              emdeddedFlowAndVolumesProperties);
+                                              embeddedFlowAndVolumesProperties);
                     }
 
-                    foreach (PropertyMetadata propertyMetadata in emdeddedFlowAndVolumesProperties)
+                    foreach (PropertyMetadata propertyMetadata in embeddedFlowAndVolumesProperties)
                     {
                         if (propertyMetadata.GetValue(embeddedFlowAndVolumesEntityReference.Instance) is
                                 EntityReference<ScalarTimeSeries> scalarTimeSeriesEntityReference
