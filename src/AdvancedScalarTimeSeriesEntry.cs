@@ -105,10 +105,10 @@ public sealed class AdvancedScalarTimeSeriesEntry : AlgorithmEntry
 
         // Events are attached to the root entity when there is one, so they show on that entity
         // rather than on the series.
-        if (((EntityBase)scalarTimeSeries).GetRoot() is EntityBase pod)
+        if (((EntityBase)scalarTimeSeries).GetRoot() is EntityBase root)
         {
-            eventInstance.ChangeAttachedEntity(pod);
-            attachedEntity = pod;
+            eventInstance.ChangeAttachedEntity(root);
+            attachedEntity = root;
         }
         eventInstance.SetMinimalDetectionDuration(EventConfiguration.MinimalDetectionDuration);
         eventInstance.SetCloseDuration(EventConfiguration.AutoCloseDuration);

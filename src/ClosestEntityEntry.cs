@@ -70,10 +70,10 @@ public class ClosestEntityEntry : AlgorithmEntry, IContextualValidatableObject
     /// </summary>
     public override IEnumerable<EventDefinition> CreateEventDefinition()
     {
-        var sedList = new List<EventDefinition>();
-        foreach (var sed in TimeSeries) sedList.AddRange(sed.CreateEventDefinition());
+        var eventDefinitions = new List<EventDefinition>();
+        foreach (var timeSeriesEntry in TimeSeries) eventDefinitions.AddRange(timeSeriesEntry.CreateEventDefinition());
 
-        return sedList;
+        return eventDefinitions;
     }
 
     public override void RegisterEvent(EntityBase entity, IExecutionEntityStore store, IEnumerable<EventDefinition> eventDefinitions,
@@ -91,8 +91,8 @@ public class ClosestEntityEntry : AlgorithmEntry, IContextualValidatableObject
         {
             // The neighbour list is the same on every pass, because neither the store nor the
             // entity changes inside this loop.
-            var randomItem = GetClosestEntities(entitiesWithCoordinates, entity);
-            for (var i = 0; i < randomItem.Count; ++i)
+            var closestEntities = GetClosestEntities(entitiesWithCoordinates, entity);
+            for (var i = 0; i < closestEntities.Count; ++i)
             {
                 // This must build the same "{tag}-{index}" string as AppendExtraSeries, or the
                 // attached series will not be found.

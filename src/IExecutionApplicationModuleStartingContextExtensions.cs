@@ -18,11 +18,11 @@ namespace FendaVia.Influx.MachineLearning
         public static void WithMachineLearningIndicators(this IExecutionApplicationModuleStartingContext context)
         {
             // The indicator definitions are held as a singleton in the entity store.
-            MachineLearningIndicators definition = context.EntityStore.GetSingleton<MachineLearningIndicators>();
+            MachineLearningIndicators machineLearningIndicators = context.EntityStore.GetSingleton<MachineLearningIndicators>();
             IIndicatorManager indicatorManager = context.GetService<IIndicatorManager>();
 
             var modelMetadata = context.GetService<IModelMetadata>();
-            foreach(IndicatorDefinition indicatorDefinition in definition.Definitions)
+            foreach(IndicatorDefinition indicatorDefinition in machineLearningIndicators.Definitions)
             {
                 // One definition can expand into several indicators, each registered on its own
                 // with the indicator manager.

@@ -38,26 +38,26 @@ public class ScriptingAutoConfigurator : IConfigurationVersionAutoConfigurator
         var propertiesPerType = new Dictionary<Type, PropertyMetadata[]>();
 
         // (2) Get tags
-        foreach (ScriptingModel machineLearningConfigurator in scriptingModels)
+        foreach (ScriptingModel scriptingModel in scriptingModels)
         {
             // Scripting models without an AlgorithmSettings attached property carry no tag filter
             // or algorithms and are ignored.
-            if (machineLearningConfigurator.GetAttachedProperty<AlgorithmSettings>() is not { } scriptingModelExtension)
+            if (scriptingModel.GetAttachedProperty<AlgorithmSettings>() is not { } algorithmSettings)
                 continue;
 
             // (3) Get entities that need these data
             List<EntityBase> matchingEntities = new();
             // The list is rebuilt per scripting model, so each model's algorithms only see
             // entities matching its own tag filter.
-            ExtentEntities(context, modelMetadata, propertiesPerType, scriptingModelExtension, matchingEntities);
+            CollectMatchingEntities(context, modelMetadata, propertiesPerType, algorithmSettings, matchingEntities);
 
             // Algorithms are not called with an empty array.
             if (matchingEntities.Count == 0)
                 continue;
 
             // (4) Call enrich entities
-            foreach (AlgorithmEntry scriptingModelExtensionEntry in scriptingModelExtension.Extensions)
-                scriptingModelExtensionEntry.EnrichEntities(matchingEntities.ToArray(), context);
+            foreach (AlgorithmEntry algorithmEntry in algorithmSettings.Extensions)
+                algorithmEntry.EnrichEntities(matchingEntities.ToArray(), context);
         }
     }
 
@@ -67,14 +67,14 @@ public class ScriptingAutoConfigurator : IConfigurationVersionAutoConfigurator
     /// contains the tag filter. Entities are added as found, so the same instance can appear more
     /// than once if it is reached by several paths or also listed directly.
     /// </summary>
-    private static void ExtentEntities(IAutoConfigurationVersionContext context, IModelMetadata modelMetadata,
-                                       Dictionary<Type, PropertyMetadata[]> propertiesPerType,
-                                       AlgorithmSettings scriptingModelExtension, List<EntityBase> matchingEntities)
+    private static void CollectMatchingEntities(IAutoConfigurationVersionContext context, IModelMetadata modelMetadata,
+                                                Dictionary<Type, PropertyMetadata[]> propertiesPerType,
+                                                AlgorithmSettings algorithmSettings, List<EntityBase> matchingEntities)
     {
         foreach (EntityBase entity in context.Entities)
         {
             // Check if the entity describes itself with the tag filter
-            if (HasTagFilterInDescription(entity, scriptingModelExtension.TagFilter))
+            if (HasTagFilterInDescription(entity, algorithmSettings.TagFilter))
                 matchingEntities.Add(entity);
 
             // Property metadata depends only on the CLR type, so it is computed once per type and
@@ -91,7 +91,7 @@ public class ScriptingAutoConfigurator : IConfigurationVersionAutoConfigurator
                 // Unset references or references with a null Instance fail the filter check, so
                 // the null-forgiving Instance is only reached for a matching, non-null series.
                 if (property.GetValue(entity) is EntityReference<ScalarTimeSeries> scalarTimeSeriesEntityReference &&
-                    HasTagFilterInDescription(scalarTimeSeriesEntityReference.Instance, scriptingModelExtension.TagFilter))
+                    HasTagFilterInDescription(scalarTimeSeriesEntityReference.Instance, algorithmSettings.TagFilter))
                     matchingEntities.Add(scalarTimeSeriesEntityReference.Instance!);
             }
 
@@ -120,7 +120,7 @@ public class ScriptingAutoConfigurator : IConfigurationVersionAutoConfigurator
                         if (propertyMetadata.GetValue(embeddedFlowAndVolumesEntityReference.Instance) is
                                 EntityReference<ScalarTimeSeries> scalarTimeSeriesEntityReference
                             && HasTagFilterInDescription(scalarTimeSeriesEntityReference.Instance,
-                                                         scriptingModelExtension.TagFilter))
+                                                         algorithmSettings.TagFilter))
                             matchingEntities.Add(scalarTimeSeriesEntityReference.Instance!);
                     }
                 }

@@ -12,11 +12,11 @@ namespace FendaVia.Influx.MachineLearning.Events
     {
         public void InitializeEventDependencies(IExecutionEntityStore store, IEntityEventDependencies dependencies)
         {
-            IEnumerable<AlgorithmSettings> extensions = store.GetEntities<ScriptingEngine.ScriptingModel>().SelectNonNull(script => script.GetAttachedProperty<AlgorithmSettings>());
+            IEnumerable<AlgorithmSettings> allSettings = store.GetEntities<ScriptingEngine.ScriptingModel>().SelectNonNull(script => script.GetAttachedProperty<AlgorithmSettings>());
 
-            foreach (AlgorithmSettings paths in extensions)
+            foreach (AlgorithmSettings settings in allSettings)
             {
-                IEnumerable<AlgorithmEntry> entries = paths.Extensions.Where(extension => extension.CanGenerateEvent);
+                IEnumerable<AlgorithmEntry> entries = settings.Extensions.Where(extension => extension.CanGenerateEvent);
 
                 // Settings with no event-generating entry are skipped before the entity store is
                 // scanned.
@@ -27,7 +27,7 @@ namespace FendaVia.Influx.MachineLearning.Events
 
                 // The result is lazy, so the store is scanned again for each entry that registers
                 // events.
-                IEnumerable<EntityBase> entities = GetAssociatedEntities(store, paths.TagFilter);
+                IEnumerable<EntityBase> entities = GetAssociatedEntities(store, settings.TagFilter);
 
                 foreach (AlgorithmEntry entry in entries)
                 {
