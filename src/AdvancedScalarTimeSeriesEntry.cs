@@ -105,7 +105,7 @@ public sealed class AdvancedScalarTimeSeriesEntry : AlgorithmEntry
 
         // Events are attached to the root entity when there is one, so they show on that entity
         // rather than on the series.
-        if (((EntityBase)scalarTimeSeries).GetRoot() is EntityBase root)
+        if (scalarTimeSeries.GetRoot() is EntityBase root)
         {
             eventInstance.ChangeAttachedEntity(root);
             attachedEntity = root;
@@ -138,7 +138,7 @@ public sealed class AdvancedScalarTimeSeriesEntry : AlgorithmEntry
             return;
         }
 
-        var parent = ((EntityBase)scalarTimeSeries).GetRoot() as EntityBase;
+        var parent = scalarTimeSeries.GetRoot() as EntityBase;
         bool changed = false;
 
         if (scalarTimeSeries.WarningLowerThresholdTimeSeries == null)

@@ -179,7 +179,7 @@ public class ClosestEntityEntry : AlgorithmEntry, IContextualValidatableObject
     private void UpdateEntityDescription(EntityBase entity, int index, IEntityBase closestEntity)
     {
         // Index 2 with neighbour id 42 and the default tag gives "Closest-2_42".
-        var value = $"{Tag}-{index}_{closestEntity.Id.ToString()}";
+        var value = $"{Tag}-{index}_{closestEntity.Id}";
         entity.AppendToDescription(value);
     }
 

@@ -250,8 +250,6 @@ public abstract class IndicatorDefinition
 	{
 		// The descendants come from the default hierarchy, filtered by the caller's rights. The
 		// entity itself is included only if that service returns it.
-		var descendants = context.HierarchyService.GetDescendantsUsingDefaultHierarchyAndRightsFilter(entity.Id).SelectNonNull(n => (EntityBase)n).ToArray();
-
-		return descendants;
+		return context.HierarchyService.GetDescendantsUsingDefaultHierarchyAndRightsFilter(entity.Id).SelectNonNull(n => (EntityBase)n).ToArray();
 	}
 }

@@ -96,7 +96,7 @@ public class RawRainTimeSeriesEntry : AlgorithmEntry, IContextualValidatableObje
         }
 
         // With the default tag and series id 7, this appends "RawRain_7".
-        var extra = $"{Tag}_{rawRainTimeSeries.Id.ToString()}";
+        var extra = $"{Tag}_{rawRainTimeSeries.Id}";
         entity.AppendToDescription(extra);
         context.UpdateEntity(entity);
     }
