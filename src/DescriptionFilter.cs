@@ -10,14 +10,14 @@ namespace FendaVia.Influx.MachineLearning;
 /// </summary>
 /// <seealso cref="FendaVia.Influx.MachineLearning.EntityFilter" />
 [DataContract(Namespace = "http://schemas.fendavia.com/configuration/1.0.0")]
-[LocalizableDisplayName(typeof(MachineLearningResources), "DescriptionFilter")]
+[LocalizableDisplayName(typeof(MachineLearningResources), nameof(MachineLearningResources.DescriptionFilter))]
 public class DescriptionFilter : EntityFilter, IContextualValidatableObject
 {
     /// <summary>
     ///     Gets or sets the description of assets.
     /// </summary>
     [DataMember]
-    [LocalizableDisplayName(typeof(MachineLearningResources), "Description")]
+    [LocalizableDisplayName(typeof(MachineLearningResources), nameof(MachineLearningResources.Description))]
     [ConfigurationPersistable]
     public string Description { get; set; }
 

@@ -7,7 +7,7 @@ namespace FendaVia.Influx.MachineLearning;
 /// Class EntityFilter.
 /// </summary>
 [DataContract(Name = "EntityFilter", Namespace = "http://schemas.fendavia.com/configuration/1.0.0")]
-[LocalizableDisplayName(typeof(MachineLearningResources), "EntityFilter")]
+[LocalizableDisplayName(typeof(MachineLearningResources), nameof(MachineLearningResources.EntityFilter))]
 public abstract class EntityFilter
 {
     /// <summary>

@@ -10,7 +10,7 @@ namespace FendaVia.Influx.MachineLearning
     /// description, so that algorithm settings can later find those entities by tag.
     /// </summary>
     [DataContract(Name = "MachineLearningSynchronizableEntity", Namespace = "http://schemas.fendavia.com/configuration/1.0.0")]
-    [LocalizableDisplayName(typeof(MachineLearningResources), "MachineLearningAssetConnectorProvider")]
+    [LocalizableDisplayName(typeof(MachineLearningResources), nameof(MachineLearningResources.MachineLearningAssetConnectorProvider))]
     public class MachineLearningSynchronizableEntity : EntityBase, IAssetSynchronizationEntity
     {
         readonly bool requiresInput = true;

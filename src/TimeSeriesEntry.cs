@@ -23,7 +23,7 @@ namespace FendaVia.Influx.MachineLearning;
 /// TimeSeries
 /// </summary>
 [DataContract(Namespace = "http://schemas.fendavia.com/configuration/1.0.0")]
-[LocalizableDisplayName(typeof(MachineLearningResources), "TimeSeriesEntry")]
+[LocalizableDisplayName(typeof(MachineLearningResources), nameof(MachineLearningResources.TimeSeriesEntry))]
 public class TimeSeriesEntry : AlgorithmEntry, IContextualValidatableObject
 {
     #region Construction
@@ -53,7 +53,7 @@ public class TimeSeriesEntry : AlgorithmEntry, IContextualValidatableObject
     ///     Gets or sets the Device ML output defined by this entry.
     /// </summary>
     [DataMember]
-    [LocalizableDisplayName(typeof(MachineLearningResources), "Tag")]
+    [LocalizableDisplayName(typeof(MachineLearningResources), nameof(MachineLearningResources.Tag))]
     [ConfigurationPersistable]
     public string Tag { get; set; }
 
@@ -61,7 +61,7 @@ public class TimeSeriesEntry : AlgorithmEntry, IContextualValidatableObject
     ///     Gets or sets a value indicating whether display in popup.
     /// </summary>
     [DataMember]
-    [LocalizableDisplayName(typeof(MachineLearningResources), "DisplayInPopup")]
+    [LocalizableDisplayName(typeof(MachineLearningResources), nameof(MachineLearningResources.DisplayInPopup))]
     [ConfigurationPersistable]
     public bool DisplayInPopup { get; set; }
 
@@ -70,7 +70,7 @@ public class TimeSeriesEntry : AlgorithmEntry, IContextualValidatableObject
     /// </summary>
     [DataMember]
     [ConfigurationPersistable]
-    [LocalizableDisplayName(typeof(MachineLearningResources), "Thresholds")]
+    [LocalizableDisplayName(typeof(MachineLearningResources), nameof(MachineLearningResources.Thresholds))]
     public Collection<SensorThreshold> Thresholds { get; set; }
 
     /// <summary>
@@ -81,7 +81,7 @@ public class TimeSeriesEntry : AlgorithmEntry, IContextualValidatableObject
     /// </value>
     [DataMember]
     [ConfigurationPersistable]
-    [LocalizableDisplayName(typeof(MachineLearningResources), "EventConfiguration")]
+    [LocalizableDisplayName(typeof(MachineLearningResources), nameof(MachineLearningResources.EventConfiguration))]
     public MachineLearningEventConfiguration EventConfiguration { get; set; }
 
     #endregion
@@ -103,7 +103,7 @@ public class TimeSeriesEntry : AlgorithmEntry, IContextualValidatableObject
     /// </summary>
     [DataMember(Name = "ScalarTimeSeries")]
     [ConfigurationPersistable]
-    [LocalizableDisplayName(typeof(MachineLearningResources), "ScalarTimeSeries")]
+    [LocalizableDisplayName(typeof(MachineLearningResources), nameof(MachineLearningResources.ScalarTimeSeries))]
     [RequiredEntityReference]
     private ScalarTimeSeriesReference ScalarTimeSeriesReference { get; set; }
 
