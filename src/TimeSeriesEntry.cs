@@ -135,7 +135,7 @@ public class TimeSeriesEntry : AlgorithmEntry, IContextualValidatableObject
 
     #endregion
 
-    #region Implementation of IEventEntry
+    #region Overrides of AlgorithmEntry
 
     /// <inheritdoc />
     public override IEnumerable<EventDefinition> CreateEventDefinition()

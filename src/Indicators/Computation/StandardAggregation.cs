@@ -7,8 +7,7 @@ using System.Runtime.Serialization;
 namespace FendaVia.Influx.MachineLearning.Indicators.Computation
 {
     /// <summary>
-    /// Lets the user pick the aggregation function for indicator data. The class name differs from
-    /// its file name.
+    /// Lets the user pick the aggregation function for indicator data.
     /// </summary>
     [DataContract(Namespace = "http://schemas.fendavia.com/configuration/1.0.0")]
     [LocalizableDisplayName(typeof(MachineLearningResources), nameof(MachineLearningResources.StandardAggregation))]
